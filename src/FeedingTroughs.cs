@@ -7,6 +7,8 @@ using UnityEngine;
 
 namespace FeedingTroughs
 {
+    public enum GroundFood { Always, WhenFollowing, Never }
+
     public static class Cfg
     {
         /// <summary>

@@ -180,6 +180,8 @@ namespace FeedingTroughs.Visual
             mb.Pop();
         }
 
+        public static void Box(MeshBuilder mb, Vector3 center, Vector3 size) => Box(mb, center, size, Quaternion.identity);
+
         /// <summary>Box with UVs scaled to real meters.</summary>
         public static void Box(MeshBuilder mb, Vector3 center, Vector3 size, Quaternion rot, float uvPerMeter = 2f)
         {

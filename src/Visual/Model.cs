@@ -4,6 +4,8 @@ using UnityEngine;
 
 namespace FeedingTroughs.Visual
 {
+    public enum Style { Bowl, WideBowl, Trough, Silo, Manger, DragonTrough }
+
     // Builds a trough's mesh for its style and shows the straw bed, hay and food
     // for the current fill level.
     internal sealed class TroughModel : MonoBehaviour
