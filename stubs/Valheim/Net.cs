@@ -170,6 +170,6 @@ public class ZNetScene : MonoBehaviour
             RemoveInstance(view.m_zdo);
             view.m_zdo = null;
         }
-        Destroy(go);
+        UnityEngine.Object.Destroy(go);
     }
 }
