@@ -15,6 +15,7 @@ public class Game : MonoBehaviour
     public Vector3 m_spawnPoint;
 
     private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
 
     // The world has started: the local player spawns.
     [MethodImpl(MethodImplOptions.NoInlining)]
