@@ -220,7 +220,6 @@ namespace Jotunn.Managers
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; set; }
         public HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's player loop: the host drives frames with Engine.Step; each frame runs Start, FixedUpdate,
-// Update, the coroutines, the Invokes and LateUpdate of the active scripts, then the destroys that were asked for.
+// Update, the coroutines and the Invokes of the active scripts, then the destroys that were asked for.
 // Time, Application, Debug, Resources and the yield instructions live here too.
 using System;
 using System.Collections;
@@ -32,7 +32,6 @@ namespace UnityEngine
             foreach (var c in Routines.ToList()) c.Advance();
             Routines.RemoveAll(c => c.Done);
             RunInvokes();
-            foreach (var b in Running()) Send(b, "LateUpdate");
             foreach (var o in ToDestroy.ToList()) Object.DestroyImmediate(o);
             ToDestroy.Clear();
         }
@@ -49,18 +48,7 @@ namespace UnityEngine
         internal static void Activate(GameObject go)
         {
             foreach (var g in go.Hierarchy().Where(g => g.activeInHierarchy).ToList())
-                foreach (var b in g.Components.OfType<Behaviour>().ToList())
-                {
-                    if (!b.Awoken) Wake(b);
-                    else if (b.enabled) Send(b, "OnEnable");
-                }
-        }
-
-        internal static void Deactivate(GameObject go)
-        {
-            foreach (var g in go.Hierarchy().ToList())
-                foreach (var b in g.Components.OfType<Behaviour>().Where(b => b.Awoken && b.enabled).ToList())
-                    Send(b, "OnDisable");
+                foreach (var b in g.Components.OfType<Behaviour>().ToList()) Wake(b);
         }
 
         internal static void Wake(Behaviour b)
@@ -69,12 +57,6 @@ namespace UnityEngine
             b.Awoken = true;
             Scripts.Add(b);
             Send(b, "Awake");
-            if (!b.Destroyed && b.isActiveAndEnabled) Send(b, "OnEnable");
-        }
-
-        internal static void EnableChanged(Behaviour b)
-        {
-            if (b.gameObject.activeInHierarchy) Send(b, b.enabled ? "OnEnable" : "OnDisable");
         }
 
         internal static void Sleep(Behaviour b, bool destroyed)
@@ -98,12 +80,8 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void StopCoroutine(Coroutine c) { if (c != null) c.Done = true; }
-        internal static void StopCoroutines(MonoBehaviour owner) { foreach (var c in Routines.Where(c => c.Owner == owner)) c.Done = true; }
-
         internal static void Invoke(MonoBehaviour who, string method, float delay, float rate) =>
             Invokes.Add((who, method, Time.time + delay, rate));
-        internal static void CancelInvoke(MonoBehaviour who) => Invokes.RemoveAll(i => i.who == who);
 
         private static void RunInvokes()
         {
@@ -198,9 +176,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
-        public static float unscaledTime => realtimeSinceStartup;
         public static int frameCount { get; internal set; }
-        public static float timeScale = 1f;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -210,7 +186,6 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static bool runInBackground;
-        public static bool isBatchMode = true;
         // Stand-in only: set by Quit, for the host to end its frame loop.
         public static bool QuitRequested { get; private set; }
         public static void Quit() => QuitRequested = true;
@@ -219,9 +194,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine(message); Application.Log("" + message, "", LogType.Log); }
-        public static void LogWarning(object message) { Console.WriteLine(message); Application.Log("" + message, "", LogType.Warning); }
-        public static void LogError(object message) { Console.WriteLine(message); Application.Log("" + message, "", LogType.Error); }
         public static void LogException(Exception e) { Console.WriteLine(e); Application.Log(e.Message, e.StackTrace, LogType.Exception); }
     }
 

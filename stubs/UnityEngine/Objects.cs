@@ -89,7 +89,6 @@ namespace UnityEngine
         private bool _active = true;
 
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
         public GameObject gameObject => this;
 
@@ -101,11 +100,6 @@ namespace UnityEngine
             transform = new Transform();
             Attach(transform);
             Live.Add(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
         }
 
         internal void Attach(Component c)
@@ -123,7 +117,6 @@ namespace UnityEngine
             bool was = activeInHierarchy;
             _active = value;
             if (!was && activeInHierarchy) Engine.Activate(this);
-            else if (was && !activeInHierarchy) Engine.Deactivate(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -181,8 +174,6 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        public static GameObject Find(string name) => Live.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-
         // Unity's Instantiate: engine components copied whole, scripts new with their serialized fields
         // copied, references into the copied hierarchy pointed at the copies; Awake runs on an active copy.
         internal static GameObject CloneHierarchy(GameObject source, Transform parent, bool worldStays, Pose? pose)
@@ -210,7 +201,7 @@ namespace UnityEngine
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag, _active = source._active };
+            var go = new GameObject(source.name) { layer = source.layer, _active = source._active };
             map[source] = go;
             map[source.transform] = go.transform;
             go.transform.localPosition = source.transform.localPosition;
@@ -283,7 +274,6 @@ namespace UnityEngine
         public GameObject gameObject { get => _go; internal set => _go = value; }
         public Transform transform => _go.transform;
         public override string name { get => _go != null ? _go.name : base.name; set { if (_go != null) _go.name = value; else base.name = value; } }
-        public string tag => _go.tag;
         public T GetComponent<T>() => _go.GetComponent<T>();
         public Component GetComponent(Type t) => _go.GetComponent(t);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
@@ -296,29 +286,15 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        [NonSerialized] internal bool Awoken, Started, EnabledCalled;
-        private bool _enabled = true;
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (Awoken) Engine.EnableChanged(this);
-            }
-        }
-        public bool isActiveAndEnabled => _enabled && gameObject.activeInHierarchy;
+        [NonSerialized] internal bool Awoken, Started;
+        public bool enabled = true;
+        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine c) => Engine.StopCoroutine(c);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
-        public void Invoke(string method, float delay) => Engine.Invoke(this, method, delay, -1f);
         public void InvokeRepeating(string method, float delay, float rate) => Engine.Invoke(this, method, delay, rate);
-        public void CancelInvoke() => Engine.CancelInvoke(this);
     }
 
     public class Transform : Component, IEnumerable
@@ -330,7 +306,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
@@ -355,9 +330,7 @@ namespace UnityEngine
                 localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
             }
             if (!notify) return;
-            bool now = gameObject.activeInHierarchy;
-            if (!was && now) Engine.Activate(gameObject);
-            else if (was && !now) Engine.Deactivate(gameObject);
+            if (!was && gameObject.activeInHierarchy) Engine.Activate(gameObject);
         }
 
         public Matrix4x4 localToWorldMatrix
@@ -383,16 +356,12 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => localToWorldMatrix.lossyScale;
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public Transform Find(string path)
         {

@@ -110,7 +110,6 @@ namespace UnityEngine
             || shader != null && shader.name == "Standard";
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetFloat(int id, float v) => _floats[id] = v;
-        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
     }
 
     public class Texture : Object
@@ -144,8 +143,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public static class ScreenCapture
@@ -165,8 +163,6 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
         }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
         // The world box of the mesh beside it.
         public Bounds bounds
@@ -199,7 +195,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
     }
 
     public class BoxCollider : Collider
@@ -214,22 +209,15 @@ namespace UnityEngine
         public float height = 2f;
     }
 
-    public class SphereCollider : Collider
-    {
-        public float radius = 0.5f;
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     public class Animator : Behaviour
     {
-        [NonSerialized] public readonly List<string> Triggers = new List<string>();
-        public void SetTrigger(string name) => Triggers.Add(name);
+        public void SetTrigger(string name) { }
     }
 
     public class Camera : Behaviour

@@ -78,7 +78,6 @@ public class Player : Humanoid
     [NonSerialized] public float m_lookPitch;
     [NonSerialized] public Transform m_eye;
     private Vector3 _lookDir = Vector3.forward;
-    private bool _god, _ghost;
 
     protected override void Awake()
     {
@@ -96,8 +95,8 @@ public class Player : Humanoid
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
         m_messages.Add(Localization.instance.Localize(msg));
 
-    public void SetGodMode(bool on) => _god = on;
-    public void SetGhostMode(bool on) => _ghost = on;
+    public void SetGodMode(bool on) { }
+    public void SetGhostMode(bool on) { }
     public bool IsTeleporting() => false;
     public GameObject GetHoverObject() => null;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => _lookDir = dir;
@@ -167,7 +166,6 @@ public class BaseAI : MonoBehaviour
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Animator m_animator;
     [NonSerialized] public float m_regenTimer;
-    [NonSerialized] public bool m_moving;
 
     protected virtual void Awake()
     {
@@ -213,16 +211,15 @@ public class BaseAI : MonoBehaviour
     {
         var pos = transform.position;
         var to = new Vector3(point.x - pos.x, 0f, point.z - pos.z);
-        if (to.magnitude <= dist) { StopMoving(); return true; }
+        if (to.magnitude <= dist) return true;
         float step = (run ? m_character.m_runSpeed : m_character.m_walkSpeed) * dt;
         transform.position = pos + to.normalized * Mathf.Min(step, to.magnitude);
         transform.rotation = Quaternion.LookRotation(to);
-        m_moving = true;
         return false;
     }
 
     public bool HavePath(Vector3 target) => true;
-    public void StopMoving() => m_moving = false;
+    public void StopMoving() { }
 
     public void LookAt(Vector3 point)
     {
@@ -412,7 +409,6 @@ public class Growup : MonoBehaviour
     public class GrowupPrefab
     {
         public GameObject m_prefab;
-        public float m_weight = 1f;
     }
 
     public float m_growTime = 3000f;

@@ -24,17 +24,14 @@ public class ObjectDB : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(g => g != null && g.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(g => g != null && g.name.GetStableHashCode() == hash);
 }
 
 public class Recipe : UnityEngine.Object
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
-public class ItemDrop : MonoBehaviour, Hoverable
+public class ItemDrop : MonoBehaviour
 {
     [Serializable]
     public class ItemData
@@ -44,12 +41,10 @@ public class ItemDrop : MonoBehaviour, Hoverable
         {
             public string m_name = "";
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
             public PieceTable m_buildPieces;
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
         public SharedData m_shared = new SharedData();
         [NonSerialized] public GameObject m_dropPrefab;
 
@@ -88,9 +83,6 @@ public class ItemDrop : MonoBehaviour, Hoverable
     }
 
     public static void OnCreateNew(GameObject go, bool save) { }
-
-    public string GetHoverText() => Localization.instance.Localize(m_itemData.m_shared.m_name) + " x" + m_itemData.m_stack;
-    public string GetHoverName() => m_itemData.m_shared.m_name;
 }
 
 public class Inventory

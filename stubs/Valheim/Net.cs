@@ -44,10 +44,8 @@ public class ZDO
     public Vector3 m_position;
     public bool Valid = true;
 
-    public long GetOwner() => _owner;
     public void SetOwner(long owner) { _owner = owner; }
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => _owner != 0;
 
     private void Put(int key, object value)
     {
@@ -99,7 +97,6 @@ public class ZNetView : MonoBehaviour
 {
     // Set while a placement ghost is made, so it gets no ZDO.
     public static bool m_forceDisableInit;
-    public bool m_persistent = true;
     [NonSerialized] public ZDO m_zdo;
     private readonly Dictionary<string, Delegate> _rpcs = new Dictionary<string, Delegate>();
 
@@ -119,11 +116,9 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.Valid;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     public void Register(string name, Action<long> f) => _rpcs[name] = f;
     public void Register<T>(string name, Action<long, T> f) => _rpcs[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => _rpcs[name] = f;
 
     // Delivered to the ZDO's owner: on this machine when it owns it, else to nobody here.
     public void InvokeRPC(string method, params object[] args)

@@ -27,7 +27,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -90,7 +89,6 @@ public class CookingStation : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public float m_cookTime = 10f;
     }
 
     public EffectList m_addEffect = new EffectList();
