@@ -32,17 +32,20 @@ namespace FeedingTroughs.Tests
             var at = _game.NewSite();
             var boarBowl = _game.Place("boar", Tier.Small, at + new Vector3(3f, 0f, 0f));
             var wolfBowl = _game.Place("wolf", Tier.Small, at + new Vector3(-6f, 0f, 0f));
+            var above = _game.Place("wolf", Tier.Small, at + new Vector3(5f, 7f, 1f));
             Stock(boarBowl, "RawMeat:6");
             Stock(wolfBowl, "RawMeat:6");
+            Stock(above, "RawMeat:6");
             var wolf = _game.Spawn("Wolf", at + new Vector3(5f, 0f, 0f));
             int meals = FeedingAI.MealsServed;
             var ate = Watch(() => Assert.True(_game.RunUntil(() => !Hungry(wolf), 30f)));
             Assert.Equal(new[] { wolfBowl }, ate.ConvertAll(a => a.at));
             Assert.Equal("RawMeat:4", wolfBowl.Larder.Serialize());
             Assert.Equal("RawMeat:6", boarBowl.Larder.Serialize());
+            Assert.Equal("RawMeat:6", above.Larder.Serialize());
             Assert.Equal(meals + 1, FeedingAI.MealsServed);
             Assert.True(Utils.DistanceXZ(ate[0].stood, wolfBowl.transform.position) < 2f);
-            GameFixture.Remove(boarBowl, wolfBowl, wolf);
+            GameFixture.Remove(boarBowl, wolfBowl, above, wolf);
         }
 
         [Fact]
