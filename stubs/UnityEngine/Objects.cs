@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's object model: Object (destroyed equals null), GameObject, Component, Transform,
-// Behaviour/MonoBehaviour, Instantiate cloning a hierarchy as Unity does, and the messages Awake/OnEnable/OnDestroy.
+// Behaviour/MonoBehaviour, Instantiate cloning a hierarchy as Unity does, and the messages Awake and OnDestroy.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -56,11 +56,10 @@ namespace UnityEngine
             return clone.Components[index];
         }
 
-        public static void Destroy(Object o) => Destroy(o, 0f);
-        public static void Destroy(Object o, float delay)
+        // Unity destroys at the end of the frame.
+        public static void Destroy(Object o)
         {
-            if (Dead(o)) return;
-            Engine.DestroyLater(o);
+            if (!Dead(o)) Engine.DestroyLater(o);
         }
 
         public static void DestroyImmediate(Object o)
@@ -91,8 +90,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; }
         public GameObject gameObject => this;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -137,7 +134,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => Components.FirstOrDefault(t.IsInstanceOfType);
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -275,7 +271,6 @@ namespace UnityEngine
         public Transform transform => _go.transform;
         public override string name { get => _go != null ? _go.name : base.name; set { if (_go != null) _go.name = value; else base.name = value; } }
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type t) => _go.GetComponent(t);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
