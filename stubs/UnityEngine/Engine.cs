@@ -89,8 +89,7 @@ namespace UnityEngine
             {
                 var inv = Invokes[i];
                 if (inv.at > Time.time || !inv.who.isActiveAndEnabled) continue;
-                if (inv.rate > 0f) Invokes[i] = (inv.who, inv.method, inv.at + inv.rate, inv.rate);
-                else Invokes.RemoveAt(i--);
+                Invokes[i] = (inv.who, inv.method, inv.at + inv.rate, inv.rate);
                 Send(inv.who, inv.method);
             }
         }

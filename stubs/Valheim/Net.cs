@@ -1,5 +1,5 @@
 // Stand-in for Valheim's networking: ZDO key/value store with revision and owner, ZDOMan, ZNet's clock,
-// ZNetView with RPCs that reach the ZDO's owner (this machine, else nobody), ZNetScene's prefabs and instances.
+// ZNetView with RPCs that reach the ZDO's owner (this machine, else nobody), ZNetScene's prefabs and Destroy.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -105,12 +105,6 @@ public class ZNetView : MonoBehaviour
         if (m_forceDisableInit || ZNetScene.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
         m_zdo.SetOwner(ZDOMan.GetSessionID());
-        ZNetScene.instance.AddInstance(m_zdo, this);
-    }
-
-    private void OnDestroy()
-    {
-        if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
     }
 
     public ZDO GetZDO() => m_zdo;
@@ -139,7 +133,6 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     [NonSerialized] public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    [NonSerialized] public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -153,16 +146,12 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
 
-    public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
-    public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
-
     public void Destroy(GameObject go)
     {
         var view = go.GetComponent<ZNetView>();
         if (view != null && view.m_zdo != null)
         {
             view.m_zdo.Valid = false;
-            RemoveInstance(view.m_zdo);
             view.m_zdo = null;
         }
         UnityEngine.Object.Destroy(go);
