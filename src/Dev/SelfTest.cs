@@ -617,10 +617,12 @@ namespace FeedingTroughs.Dev
 
             yield return new WaitForSecondsRealtime(15f);
             Character wolf = SpawnAt("Wolf", at + new Vector3(8.5f, 0.3f, 6f));
-            int meals = FeedingAI.MealsServed;
+            int meals = 0;
+            var bowlAte = FeedingAI.Served;
+            FeedingAI.Served = (a, s) => { bowlAte?.Invoke(a, s); if (s == bowl) meals++; };
             yield return new WaitForSecondsRealtime(25f);
             Check("not the owner: meals / larder / wolf hungry",
-                  $"{FeedingAI.MealsServed - meals} / {bowl.Larder.Serialize()} / {wolf.GetComponent<Tameable>().IsHungry()}", "0 / RawMeat:4 / True");
+                  $"{meals} / {bowl.Larder.Serialize()} / {wolf.GetComponent<Tameable>().IsHungry()}", "0 / RawMeat:4 / True");
 
             _heldByFakePeer = null;
             harmony.UnpatchSelf();
@@ -629,7 +631,8 @@ namespace FeedingTroughs.Dev
             while (Time.realtimeSinceStartup < until && wolf.GetComponent<Tameable>().IsHungry())
                 yield return new WaitForSecondsRealtime(1f);
             Check("handed over: meals / larder / wolf hungry",
-                  $"{FeedingAI.MealsServed - meals} / {bowl.Larder.Serialize()} / {wolf.GetComponent<Tameable>().IsHungry()}", "1 / RawMeat:2 / False");
+                  $"{meals} / {bowl.Larder.Serialize()} / {wolf.GetComponent<Tameable>().IsHungry()}", "1 / RawMeat:2 / False");
+            FeedingAI.Served = bowlAte;
 
             bowl.GetComponent<ZNetView>().Destroy();
         }
@@ -695,6 +698,7 @@ namespace FeedingTroughs.Dev
             // A hen that keeps every edge of the nearer bowl claimed
             Character holder = SpawnAt("Hen", at + new Vector3(0f, 0f, 14f));
             var holderAi = holder.GetComponent<MonsterAI>();
+            for (int i = 0; i < near.Shape.Edges.Length; i++) near.Claim(i, holderAi, 5f);
             Character wolfAi = SpawnAt("Wolf", at + new Vector3(5f, 0.2f, -3f));
             yield return new WaitForSecondsRealtime(0.5f);
 

@@ -35,6 +35,16 @@ namespace FeedingTroughs.Tests
             example.WaitForExit();
             Assert.Contains("Self test ended.", said);
             Assert.True(File.Exists(Path.Combine(dir, "report.txt")));
+
+            // the farm lane: the full bowl passed over, and meals counted at the station held by another player only
+            run.Environment["TROUGHS_SELFTEST_WORLD"] = "1";
+            using var farm = Process.Start(run);
+            farm.StandardOutput.ReadToEnd();
+            farm.WaitForExit();
+            string report = File.ReadAllText(Path.Combine(dir, "report.txt"));
+            Assert.Contains("PASS near bowl full of animals, wolf ate at: far bowl", report);
+            Assert.Contains("PASS not the owner: meals / larder / wolf hungry", report);
+            Assert.DoesNotContain("FAIL ", report);
         }
     }
 }
