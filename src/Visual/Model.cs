@@ -314,8 +314,10 @@ namespace FeedingTroughs.Visual
         /// also gets two iron ring handles.
         private static void BuildTub(PartSet parts, Material woodMat, bool wide)
         {
-            float Rout(float y) => Mathf.Lerp(wide ? 0.58f : 0.38f, wide ? 0.64f : 0.42f, y / (wide ? 0.3f : 0.26f));
-            float h = wide ? 0.3f : 0.26f, plank = wide ? 0.045f : 0.04f, floor = 0.06f;
+            float Rout(float y) => Mathf.Lerp(wide ? TroughShape.WideBottom : TroughShape.TubRadiusBottom,
+                wide ? TroughShape.WideTop : TroughShape.TubRadiusTop, y / (wide ? TroughShape.WideHeight : TroughShape.TubHeight));
+            float h = wide ? TroughShape.WideHeight : TroughShape.TubHeight, plank = wide ? TroughShape.WideWall : TroughShape.TubWall,
+                floor = wide ? TroughShape.WideFloor : TroughShape.TubFloor;
             TubWall(parts[woodMat], Rout(0f), Rout(h), 0f, h, plank, floor, wide ? 22 : 16);
             var iron = parts[Mats.Iron];
             foreach (var y in wide ? new[] { 0.04f, 0.13f, 0.225f } : new[] { 0.045f, 0.185f })
@@ -366,25 +368,28 @@ namespace FeedingTroughs.Visual
             var wood = parts[woodMat];
             var iron = parts[Mats.Iron];
             // The tub base with its hoop.
-            TubWall(wood, 0.7f, 0.74f, 0f, 0.2f, 0.045f, 0.05f, 24);
-            Hoop(iron, y => Mathf.Lerp(0.7f, 0.74f, y / 0.2f), 0.06f, 0.03f);
+            TubWall(wood, TroughShape.SiloTrayBottom, TroughShape.SiloTrayTop, 0f, TroughShape.SiloTrayHeight,
+                TroughShape.SiloTrayWall, TroughShape.SiloTrayFloor, 24);
+            Hoop(iron, y => Mathf.Lerp(TroughShape.SiloTrayBottom, TroughShape.SiloTrayTop, y / TroughShape.SiloTrayHeight), 0.06f, 0.03f);
             // Four corner posts under the bin.
             foreach (var ang in new[] { 45f, 135f, 225f, 315f })
             {
                 var pos = Quaternion.Euler(0f, ang, 0f) * new Vector3(0.29f, 0f, 0f);
                 float baseY = 0.05f;
-                MeshKit.Box(wood, new Vector3(pos.x, (baseY + 0.21f) * 0.5f + 0.01f, pos.z),
-                    new Vector3(0.07f, 0.21f - baseY + 0.02f, 0.07f), Quaternion.Euler(0f, ang, 0f), 2f);
+                MeshKit.Box(wood, new Vector3(pos.x, (baseY + TroughShape.SiloBottomY) * 0.5f + 0.01f, pos.z),
+                    new Vector3(0.07f, TroughShape.SiloBottomY - baseY + 0.02f, 0.07f), Quaternion.Euler(0f, ang, 0f), 2f);
             }
             // The bin's radius bulges from 0.36 at the ends to 0.39 halfway up.
-            float BinR(float y) => 0.36f + 0.03f * Mathf.Sin(Mathf.Clamp01((y - 0.21f) / 1.51f) * Mathf.PI);
-            var ring = new List<Vector2> { new Vector2(0f, 0.21f), new Vector2(BinR(0.21f), 0.21f), new Vector2(BinR(0.21f), 0.21f) };
-            for (int i = 1; i <= 10; i++) { float y = Mathf.Lerp(0.21f, 1.72f, i / 10f); ring.Add(new Vector2(BinR(y), y)); }
+            float BinR(float y) => TroughShape.SiloRadius + 0.03f
+                * Mathf.Sin(Mathf.Clamp01((y - TroughShape.SiloBottomY) / (TroughShape.SiloTopY - TroughShape.SiloBottomY)) * Mathf.PI);
+            var ring = new List<Vector2> { new Vector2(0f, TroughShape.SiloBottomY), new Vector2(BinR(TroughShape.SiloBottomY), TroughShape.SiloBottomY),
+                new Vector2(BinR(TroughShape.SiloBottomY), TroughShape.SiloBottomY) };
+            for (int i = 1; i <= 10; i++) { float y = Mathf.Lerp(TroughShape.SiloBottomY, TroughShape.SiloTopY, i / 10f); ring.Add(new Vector2(BinR(y), y)); }
             MeshKit.Lathe(wood, ring, 20, 4f, 1.4f, null, true);
-            foreach (var y in new[] { 0.29f, Mathf.Lerp(0.21f, 1.72f, 0.5f) - 0.02f, 1.6f })
+            foreach (var y in new[] { 0.29f, Mathf.Lerp(TroughShape.SiloBottomY, TroughShape.SiloTopY, 0.5f) - 0.02f, 1.6f })
                 Hoop(iron, BinR, y, 0.035f);
             // The hatch high on the bin, with its hinges and latch.
-            float doorY = Mathf.Lerp(0.21f, 1.72f, 0.78f), doorR = BinR(doorY);
+            float doorY = Mathf.Lerp(TroughShape.SiloBottomY, TroughShape.SiloTopY, 0.78f), doorR = BinR(doorY);
             MeshKit.Box(wood, new Vector3(doorR + 0.008f, doorY, 0f), new Vector3(0.025f, 0.26f, 0.24f), Quaternion.identity, 2f);
             foreach (var dz in new[] { -0.08f, 0.08f })
                 MeshKit.Box(iron, new Vector3(doorR + 0.024f, doorY + dz, -0.03f), new Vector3(0.008f, 0.035f, 0.2f), Quaternion.identity, 4f);
@@ -392,8 +397,8 @@ namespace FeedingTroughs.Visual
             // The thatched cone roof, overhanging the bin's top.
             var roof = new List<Vector2>
             {
-                new Vector2(0f, 1.7f), new Vector2(0.47f, 1.66f), new Vector2(0.47f, 1.66f),
-                new Vector2(0.48f, 1.71f), new Vector2(0.48f, 1.71f), new Vector2(0.03f, 2.16f)
+                new Vector2(0f, 1.7f), new Vector2(TroughShape.SiloRoofR, 1.66f), new Vector2(TroughShape.SiloRoofR, 1.66f),
+                new Vector2(0.48f, 1.71f), new Vector2(0.48f, 1.71f), new Vector2(0.03f, TroughShape.SiloPeakY)
             };
             MeshKit.Lathe(parts[Mats.Thatch], roof, 20, 3f, 1.6f, null, true);
             // The top knob: a short post with a ball on it.
@@ -485,15 +490,16 @@ namespace FeedingTroughs.Visual
             MeshKit.Box(wood, new Vector3(0f, 1.86f, 0f), new Vector3(2.74f, 0.12f, 0.12f));
             foreach (var x in new[] { -1.2f, 1.2f })
                 MeshKit.Box(iron, new Vector3(x, 1.86f, 0f), new Vector3(0.145f, 0.13f, 0.135f), Quaternion.identity, 4f);
-            float span = 1.12f;
+            float span = TroughShape.RackHalfLength;
             foreach (var side in new[] { -1f, 1f })
             {
-                MeshKit.Box(wood, new Vector3(0f, 0.72f, side * 0.09f), new Vector3(2f * span + 0.1f, 0.05f, 0.05f));
-                MeshKit.Box(wood, new Vector3(0f, 1.62f, side * 0.52f), new Vector3(2f * span + 0.18f, 0.06f, 0.06f));
+                MeshKit.Box(wood, new Vector3(0f, TroughShape.RackBottomY, side * TroughShape.RackBottomZ), new Vector3(2f * span + 0.1f, 0.05f, 0.05f));
+                MeshKit.Box(wood, new Vector3(0f, TroughShape.RackTopY, side * TroughShape.RackTopZ), new Vector3(2f * span + 0.18f, 0.06f, 0.06f));
                 for (int k = 0; k <= 14; k++)
                 {
                     float x = Mathf.Lerp(-span + 0.06f, span - 0.06f, k / 14f);
-                    MeshKit.Cylinder(wood, new Vector3(x, 0.72f, side * 0.09f), new Vector3(x, 1.62f, side * 0.52f), 0.017f, 6, false, 1f, 2f);
+                    MeshKit.Cylinder(wood, new Vector3(x, TroughShape.RackBottomY, side * TroughShape.RackBottomZ),
+                        new Vector3(x, TroughShape.RackTopY, side * TroughShape.RackTopZ), 0.017f, 6, false, 1f, 2f);
                 }
                 MeshKit.Box(wood, new Vector3(side * 1.2f, 1.69f, 0f), new Vector3(0.05f, 0.05f, 1.14f)); // top cap rail
             }

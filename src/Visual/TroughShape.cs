@@ -163,9 +163,9 @@ internal sealed class TroughShape
 
     MaxVisuals = 14, ItemSize = 0.22f,
 
-    Colliders = new[] { new Bounds(new Vector3(0f, 0.29f, 0f), new Vector3(1.6f, WideBottom, 0.62f)) },
+    Colliders = new[] { new Bounds(new Vector3(0f, 0.29f, 0f), new Vector3(1.6f, 0.58f, 0.62f)) },
 
-    Health = 500f, FoodCenter = new Vector3(0f, SiloTrayHeight + 0.25f, 0f)
+    Health = 500f, FoodCenter = new Vector3(0f, 0.45f, 0f)
 
   };
 
@@ -201,11 +201,11 @@ internal sealed class TroughShape
 
       {
 
-        new Edge(-0.90f, 0.66f, 0f, 1f), new Edge(-0.30f, 0.66f, 0f, 1f), new Edge(WideHeight, 0.66f, 0f, 1),
+        new Edge(-0.90f, 0.66f, 0f, 1f), new Edge(-0.30f, 0.66f, 0f, 1f), new Edge(0.30f, 0.66f, 0f, 1),
 
         new Edge(0.90f, 0.66f, 0f, 1f), new Edge(-0.90f, -0.66f, 0f, -1f), new Edge(-0.30f, -0.66f, 0f, -1),
 
-        new Edge(WideHeight, -0.66f, 0f, -1f), new Edge(0.90f, -0.66f, 0f, -1f), new Edge(1.32f, 0, 1, 0), new Edge(-1.32f, 0, -1, 0)
+        new Edge(0.30f, -0.66f, 0f, -1f), new Edge(0.90f, -0.66f, 0f, -1f), new Edge(1.32f, 0, 1, 0), new Edge(-1.32f, 0, -1, 0)
 
       },
 
@@ -215,9 +215,9 @@ internal sealed class TroughShape
 
         new Vector4(-1.18f, 0.18f, 1.18f, 0.54f), new Vector4(-1.18f, -0.54f, 1.18f, -0.18f)
 
-      } : new[] { new Vector4(-1.18f, -0.52f, 1.18f, RackTopZ) },
+      } : new[] { new Vector4(-1.18f, -0.52f, 1.18f, 0.52f) },
 
-      FloorY = SiloBelly, BedMax = SiloTrayHeight,
+      FloorY = 0.39f, BedMax = 0.20f,
 
       MaxVisuals = 26, ItemSize = 0.36f,
 
