@@ -102,7 +102,7 @@ namespace FeedingTroughs
 
     public static class Lang
     {
-        private static readonly (string prefab, string en, string de, string city, string cityDe, string[] Tier, string[] dTier)[] Herds = {
+        private static readonly (string prefab, string en, string de, string stations, string stationsDe, string[] names, string[] namesDe)[] Herds = {
             ("hen", "hens", "Hühner", "hen stations", "Hühner-Futterstellen",
                 new[] { "Hen Bowl", "Large Hen Bowl", "Grain Silo" }, new[] { "Hühnernapf", "Großer Hühnernapf", "Körnersilo" }),
             ("boar", "boars", "Eber", "boar stations", "Eber-Futterstellen",
@@ -165,19 +165,19 @@ namespace FeedingTroughs
             {
                 var herd = Gameplay.Herd.Get(h.prefab);
                 en["ft_herd_" + h.prefab] = h.en; de["ft_herd_" + h.prefab] = h.de;
-                en["ft_stations_" + h.prefab] = h.city; de["ft_stations_" + h.prefab] = h.cityDe;
+                en["ft_stations_" + h.prefab] = h.stations; de["ft_stations_" + h.prefab] = h.stationsDe;
                 for (var t = 0; t < 3; t++)
                 {
                     var token = herd.Token((Core.Tier)t);
-                    en[token] = h.Tier[t]; de[token] = h.dTier[t];
-                    var style = StyleText(herd.StyleOf((Core.Tier)t), h.Tier[t].EndsWith("Tub"));
+                    en[token] = h.names[t]; de[token] = h.namesDe[t];
+                    var style = StyleText(herd.StyleOf((Core.Tier)t), h.names[t].EndsWith("Tub"));
                     en[token + "_desc"] = string.Format(style.Item1, h.en);
                     de[token + "_desc"] = string.Format(style.Item2, h.de);
                 }
             }
-            var english = LocalizationManager.Instance.GetLocalization();
-            english.AddTranslation("English", en);
-            english.AddTranslation("German", de);
+            var localization = LocalizationManager.Instance.GetLocalization();
+            localization.AddTranslation("English", en);
+            localization.AddTranslation("German", de);
         }
 
         private static (string, string) StyleText(Visual.Style style, bool tub) {

@@ -122,7 +122,7 @@ public static class Compat
 
   {
 
-    private static bool Prepare() { var m = RollMethod() != null; if (m) Told(); return m; }
+    private static bool Prepare() { var found = RollMethod() != null; if (found) Told(); return found; }
 
     private static MethodBase TargetMethod() => RollMethod();
 
@@ -144,7 +144,7 @@ public static class Compat
 
       next = () => inner() * scale;
 
-      LastLuck = (oneIn, (float)(oneIn * scale));
+      LastLuck = (oneIn, oneIn * scale);
 
       FeedingTroughsPlugin.Log.LogInfo($"Well fed {Utils.GetPrefabName(Parent.gameObject)} gives birth: lucky chance 1 in {oneIn} → 1 in {oneIn * scale:0.#}");
 
@@ -168,11 +168,11 @@ public static class Compat
 
       Look();
 
-      var m = _roll == null && _oneInFor != null;
+      var found = _roll == null && _oneInFor != null;
 
-      if (m) Told();
+      if (found) Told();
 
-      return m;
+      return found;
 
     }
 

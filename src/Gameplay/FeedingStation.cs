@@ -268,8 +268,8 @@ namespace FeedingTroughs.Gameplay
             sb.Append("\n<color=#b0b0b0>").Append(Lang.T("ft_portions", Portions)).Append(" · ").Append(Lang.T("ft_reach", Mathf.RoundToInt(Reach))).Append("</color>");
 
             // the well-fed line is only shown on large troughs
-            string gift = Tier == Tier.Large ? WellFed.StationLine() : "";
-            if (gift.Length > 0) sb.Append("\n<color=#9be08c>").Append(Lang.T("ft_wellfed")).Append(":</color> <color=#b0b0b0>").Append(gift).Append("</color>");
+            string bonuses = Tier == Tier.Large ? WellFed.StationLine() : "";
+            if (bonuses.Length > 0) sb.Append("\n<color=#9be08c>").Append(Lang.T("ft_wellfed")).Append(":</color> <color=#b0b0b0>").Append(bonuses).Append("</color>");
 
             string nearby = NearbyLine();
             if (nearby.Length > 0) sb.Append('\n').Append(nearby);
@@ -422,8 +422,8 @@ namespace FeedingTroughs.Gameplay
                 int n = Mathf.Min(e.Count, budget);
                 if (n <= 0) break;
                 budget -= n;
-                int rest = l.Add(e.Item, n, Capacity);
-                if (rest < n) Drop(e.Item, n - rest, spill: true); // racing over capacity
+                int stored = l.Add(e.Item, n, Capacity);
+                if (stored < n) Drop(e.Item, n - stored, spill: true); // racing over capacity
             }
             Store(l);
         }
@@ -461,8 +461,8 @@ namespace FeedingTroughs.Gameplay
                     pos = transform.position + Vector3.up * (shape.FoodCenter.y + 0.3f) + UnityEngine.Random.insideUnitSphere * 0.3f;
                 }
                 var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
-                var id = go.GetComponent<ItemDrop>();
-                id.SetStack(n);
+                var itemDrop = go.GetComponent<ItemDrop>();
+                itemDrop.SetStack(n);
                 ItemDrop.OnCreateNew(go, false);
             }
         }

@@ -9,7 +9,7 @@ namespace FeedingTroughs.Gameplay
     // A family of animals that shares one set of troughs.
     public sealed class Herd
     {
-        // Recipes, styles and scales are given per tier: Wood, Stone, Iron.
+        // Recipes, styles and scales are given per tier: Small, Medium, Large.
         public static readonly Herd[] All = {
             new Herd("hen", 1, R("Wood:6,Resin:2", "Wood:10,Resin:4", "FineWood:10,Wood:10,BronzeNails:8"),
                 S(Style.Bowl, Style.WideBowl, Style.Silo), F(0.6f, 0.6f, 0.72f), false, new[] { "Barley", "BeechSeeds", "Dandelion" }),

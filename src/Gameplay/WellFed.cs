@@ -89,10 +89,9 @@ namespace FeedingTroughs.Gameplay
                 }
 
                 __instance.m_regenTimer = 0f;
-                float world = __instance.GetWorldTimeDelta();
                 character.Heal(
                     WellFedMath.HealPerSecond(character.GetMaxHealth(), character.m_regenAllHPTime, Cfg.HealingBonus.Value)
-                        * world,
+                        * __instance.GetWorldTimeDelta(),
                     true);
                 return false;
             }

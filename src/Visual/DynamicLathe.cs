@@ -11,25 +11,25 @@ namespace FeedingTroughs.Visual
     {
         public readonly Mesh Mesh;
 
-        private readonly int _n;
+        private readonly int _profileCount;
         private readonly int _seg;
-        private readonly Vector3[] _v;
-        private readonly Vector3[] _nr;
-        private readonly Vector2[] _n2;
+        private readonly Vector3[] _vertices;
+        private readonly Vector3[] _normals;
+        private readonly Vector2[] _profileNormals;
         // Cos/sin per angle step, computed once.
         private readonly float[] _cos;
         private readonly float[] _sin;
 
         public DynamicLathe(string name, int profileCount, int seg, float uTiles, float vTiles)
         {
-            _n = profileCount;
+            _profileCount = profileCount;
             _seg = seg;
             int stride = seg + 1;
-            int verts = _n * stride;
+            int verts = _profileCount * stride;
 
-            _v = new Vector3[verts];
-            _nr = new Vector3[verts];
-            _n2 = new Vector2[_n];
+            _vertices = new Vector3[verts];
+            _normals = new Vector3[verts];
+            _profileNormals = new Vector2[_profileCount];
             _cos = new float[stride];
             _sin = new float[stride];
 
@@ -40,15 +40,15 @@ namespace FeedingTroughs.Visual
                 _cos[s] = Mathf.Cos(ang);
                 _sin[s] = Mathf.Sin(ang);
             }
-            for (int i = 0; i < _n; i++)
+            for (int i = 0; i < _profileCount; i++)
             {
                 for (int s = 0; s <= seg; s++)
-                    uv[i * stride + s] = new Vector2(s / (float)seg * uTiles, i / (float)(_n - 1) * vTiles);
+                    uv[i * stride + s] = new Vector2(s / (float)seg * uTiles, i / (float)(_profileCount - 1) * vTiles);
             }
 
-            int[] tri = new int[(_n - 1) * seg * 6];
+            int[] tri = new int[(_profileCount - 1) * seg * 6];
             int t = 0;
-            for (int i = 0; i < _n - 1; i++)
+            for (int i = 0; i < _profileCount - 1; i++)
             {
                 for (int s = 0; s < seg; s++)
                 {
@@ -60,8 +60,8 @@ namespace FeedingTroughs.Visual
 
             Mesh = new Mesh { name = name };
             Mesh.MarkDynamic();
-            Mesh.vertices = _v;
-            Mesh.normals = _nr;
+            Mesh.vertices = _vertices;
+            Mesh.normals = _normals;
             Mesh.uv = uv;
             Mesh.triangles = tri;
         }
@@ -69,22 +69,22 @@ namespace FeedingTroughs.Visual
         /// <summary>Rewrite all vertices/normals from a profile (same count as construction).</summary>
         public void Write(Vector2[] prof)
         {
-            MeshKit.ProfileNormals(prof, _n2);
+            MeshKit.ProfileNormals(prof, _profileNormals);
             int stride = _seg + 1;
-            for (int i = 0; i < _n; i++)
+            for (int i = 0; i < _profileCount; i++)
             {
                 Vector2 p = prof[i];
-                Vector2 nm = _n2[i];
+                Vector2 nm = _profileNormals[i];
                 int b = i * stride;
                 for (int s = 0; s <= _seg; s++)
                 {
                     float cs = _cos[s], sn = _sin[s];
-                    _v[b + s] = new Vector3(p.x * cs, p.y, p.x * sn);
-                    _nr[b + s] = new Vector3(nm.x * cs, nm.y, nm.x * sn);
+                    _vertices[b + s] = new Vector3(p.x * cs, p.y, p.x * sn);
+                    _normals[b + s] = new Vector3(nm.x * cs, nm.y, nm.x * sn);
                 }
             }
-            Mesh.vertices = _v;
-            Mesh.normals = _nr;
+            Mesh.vertices = _vertices;
+            Mesh.normals = _normals;
             Mesh.RecalculateBounds();
         }
     }

@@ -77,7 +77,7 @@ namespace FeedingTroughs.Visual
             pivotTr.SetParent(root.transform, false);
             Matrix4x4 worldToPivot = pivot.worldToLocalMatrix;
 
-            bool first = false;
+            bool any = false;
             Bounds bounds = default;
             foreach (var r in pivot.GetComponentsInChildren<MeshRenderer>(true))
             {
@@ -105,11 +105,11 @@ namespace FeedingTroughs.Visual
                     Vector3 corner = box.center + Vector3.Scale(box.extents,
                         new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1));
                     Vector3 w = m.MultiplyPoint3x4(corner);
-                    if (!first) { bounds = new Bounds(w, Vector3.zero); first = true; }
+                    if (!any) { bounds = new Bounds(w, Vector3.zero); any = true; }
                     else bounds.Encapsulate(w);
                 }
             }
-            if (!first)
+            if (!any)
             {
                 Object.Destroy(root);
                 return null;

@@ -187,13 +187,13 @@ namespace FeedingTroughs.Visual
         {
             mb.Push(center, rot);
             Vector3 half = size * 0.5f;
-            int thin = (size.x >= size.y && size.x >= size.z) ? 0 : (size.y >= size.z ? 1 : 2);
+            int longest = (size.x >= size.y && size.x >= size.z) ? 0 : (size.y >= size.z ? 1 : 2);
             for (int axis = 0; axis < 3; axis++)
             {
                 for (int sign = -1; sign <= 1; sign += 2)
                 {
                     int uA = (axis + 1) % 3, uB = (axis + 2) % 3;
-                    if (uB == thin) { int t = uA; uA = uB; uB = t; }
+                    if (uB == longest) { int t = uA; uA = uB; uB = t; }
                     Vector3 n = Axis(axis) * sign;
                     Vector3 fc = n * half[axis];
                     Vector3 eu = Axis(uA) * half[uA], ev = Axis(uB) * half[uB];
