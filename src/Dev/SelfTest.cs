@@ -120,7 +120,7 @@ namespace FeedingTroughs.Dev
             if (scene == null) _report.Add("research: no ZNetScene in the menu, using the prefab cache");
 
             var prefabs = (scene != null
-                    ? (IEnumerable<GameObject>)scene.m_prefabs.Concat(scene.m_namedPrefabs.Values).Distinct()
+                    ? scene.m_prefabs.Concat(scene.m_namedPrefabs.Values).Distinct()
                     : Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.transform.parent == null))
                 .Where(p => p != null)
                 .GroupBy(p => p.name)
@@ -159,10 +159,10 @@ namespace FeedingTroughs.Dev
             var others = prefabs.Where(p => p.GetComponent<Piece>() == null && p.GetComponent<Character>() == null && p.GetComponent<ItemDrop>() == null)
                                 .Select(p => p.name).Where(n => look.Any(l => n.IndexOf(l, StringComparison.OrdinalIgnoreCase) >= 0)).OrderBy(n => n).ToList();
             if (Flag("PIECES")) _report.Add("OTHERS " + string.Join(" ", others));
-            string[] groups = new[] { "wood_beam", "wood_floor", "woodiron_beam", "woodiron_pole", "wood_roof", "wood_pole_log", "iron_grate",
+            string[] sampled = new[] { "wood_beam", "wood_floor", "woodiron_beam", "woodiron_pole", "wood_roof", "wood_pole_log", "iron_grate",
                                        "piece_bathtub", "goblin_strawpile", "barrell", "bucket", "wood_fence", "piece_chest_wood", "piece_cookingstation",
                                        "smelter", "fermenter", "darkwood_beam", "wood_wall_half" };
-            foreach (var name in groups)
+            foreach (var name in sampled)
             {
                 var go = prefabs.FirstOrDefault(g => g.name == name); if (go == null) { _report.Add($"MAT {name}: missing"); continue; }
                 foreach (var r in go.GetComponentsInChildren<Renderer>(true))
@@ -190,8 +190,8 @@ namespace FeedingTroughs.Dev
                 Transform attach = go.transform.Find("attach");
                 Renderer[] rs = (attach != null ? attach.gameObject : go).GetComponentsInChildren<Renderer>(true);
                 Bounds bb = new Bounds();
-                bool first = false;
-                foreach (Renderer r in rs) { if (!first) { bb = r.bounds; first = true; } else bb.Encapsulate(r.bounds); }
+                bool any = false;
+                foreach (Renderer r in rs) { if (!any) { bb = r.bounds; any = true; } else bb.Encapsulate(r.bounds); }
                 _report.Add($"ITEM {food} scale {go.transform.localScale.x:0.00} attach {attach != null} renderers {rs.Length} bounds {bb.size} | " +
                             string.Join(", ", rs.Select(r => r.gameObject.name + ":" + r.GetType().Name + " " + r.transform.localScale.x.ToString("0.00"))));
             }
@@ -288,21 +288,21 @@ namespace FeedingTroughs.Dev
             FeedingStation large = Place(wolf, Tier.Large, basePos + new Vector3(10f, 0f, 0f), 0f);
             yield return new WaitForSecondsRealtime(1.5f);
 
-            var three = new[] { small, medium, large };
-            foreach (FeedingStation s in three)
+            var stations = new[] { small, medium, large };
+            foreach (FeedingStation s in stations)
             {
                 CircleProjector ring = s.GetComponentInChildren<CircleProjector>(true);
                 Check($"ring {s.Tier}: present / off when built / radius = reach",
                       $"{ring != null} / {ring != null && !ring.gameObject.activeSelf} / {ring != null && Mathf.Approximately(ring.m_radius, s.Reach)}", "True / True / True");
                 if (ring != null) _report.Add($"  ring {s.Tier}: radius {ring.m_radius} segments {ring.m_nrOfSegments}, reach {s.Reach}");
             }
-            foreach (FeedingStation s in three) s.ShowReach(4f);
+            foreach (FeedingStation s in stations) s.ShowReach(4f);
             yield return new WaitForSecondsRealtime(1f);
-            Check("rings shown on demand", string.Join(",", three.Select(RingOn)), "True,True,True");
+            Check("rings shown on demand", string.Join(",", stations.Select(RingOn)), "True,True,True");
             yield return MainShot("b0_rings_top", new Pose(basePos + new Vector3(1f, 52f, -22f), Quaternion.LookRotation(new Vector3(0f, -52f, 22f))));
             yield return MainShot("b0_rings_low", Look(basePos + new Vector3(1f, 0.5f, 0f), 180f, 20f, 9f));
             yield return new WaitForSecondsRealtime(4f);
-            Check("rings hide again", string.Join(",", three.Select(RingOn)), "False,False,False");
+            Check("rings hide again", string.Join(",", stations.Select(RingOn)), "False,False,False");
 
             yield return HoverShot(p, large, "b1_hover_large");
             Check("ring while hovered", RingOn(large).ToString(), "True");
@@ -487,7 +487,7 @@ namespace FeedingTroughs.Dev
             Compat.LastLuck = (0f, 0f);
             proc.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_pregnant, 1L);
             proc.Procreate();
-            return $"{Compat.LastLuck.Item1:0.#}->{Compat.LastLuck.Item2:0.#}";
+            return $"{Compat.LastLuck.Normal:0.#}->{Compat.LastLuck.Lucky:0.#}";
         }
 
         private void StarbornChecks(Procreation fed, Procreation plain)
@@ -618,8 +618,8 @@ namespace FeedingTroughs.Dev
             yield return new WaitForSecondsRealtime(15f);
             Character wolf = SpawnAt("Wolf", at + new Vector3(8.5f, 0.3f, 6f));
             int meals = 0;
-            var bowlAte = FeedingAI.Served;
-            FeedingAI.Served = (a, s) => { bowlAte?.Invoke(a, s); if (s == bowl) meals++; };
+            var previousServed = FeedingAI.Served;
+            FeedingAI.Served = (a, s) => { previousServed?.Invoke(a, s); if (s == bowl) meals++; };
             yield return new WaitForSecondsRealtime(25f);
             Check("not the owner: meals / larder / wolf hungry",
                   $"{meals} / {bowl.Larder.Serialize()} / {wolf.GetComponent<Tameable>().IsHungry()}", "0 / RawMeat:4 / True");
@@ -632,7 +632,7 @@ namespace FeedingTroughs.Dev
                 yield return new WaitForSecondsRealtime(1f);
             Check("handed over: meals / larder / wolf hungry",
                   $"{meals} / {bowl.Larder.Serialize()} / {wolf.GetComponent<Tameable>().IsHungry()}", "1 / RawMeat:2 / False");
-            FeedingAI.Served = bowlAte;
+            FeedingAI.Served = previousServed;
 
             bowl.GetComponent<ZNetView>().Destroy();
         }
@@ -699,11 +699,11 @@ namespace FeedingTroughs.Dev
             Character holder = SpawnAt("Hen", at + new Vector3(0f, 0f, 14f));
             var holderAi = holder.GetComponent<MonsterAI>();
             for (int i = 0; i < near.Shape.Edges.Length; i++) near.Claim(i, holderAi, 5f);
-            Character wolfAi = SpawnAt("Wolf", at + new Vector3(5f, 0.2f, -3f));
+            Character wolfCharacter = SpawnAt("Wolf", at + new Vector3(5f, 0.2f, -3f));
             yield return new WaitForSecondsRealtime(0.5f);
 
             // Where the wolf would stand at each edge of both bowls, and whether it can get there.
-            MonsterAI ai = wolfAi.GetComponent<MonsterAI>();
+            MonsterAI ai = wolfCharacter.GetComponent<MonsterAI>();
             foreach (FeedingStation s in new[] { near, far })
                 for (int i = 0; i < s.Shape.Edges.Length; i++)
                 {
@@ -712,23 +712,22 @@ namespace FeedingTroughs.Dev
                     _report.Add($"  path probe {(s == near ? "near" : "far")} edge {i}: stand {stand} ground {ZoneSystem.instance.GetGroundHeight(stand):0.00} " +
                                 $"water {ZoneSystem.instance.m_waterLevel:0.0} path {ai.HavePath(stand)}");
                 }
-            _report.Add($"  wolf at {wolfAi.transform.position}, bowls at {near.transform.position} / {far.transform.position}");
+            _report.Add($"  wolf at {wolfCharacter.transform.position}, bowls at {near.transform.position} / {far.transform.position}");
 
             FeedingStation ateAt = null;
-            var midAte = FeedingAI.Served;
-            FeedingAI.Served = (a, s) => { midAte?.Invoke(a, s); if (a.gameObject == wolfAi.gameObject) ateAt = s; };
+            var previousServed = FeedingAI.Served;
+            FeedingAI.Served = (a, s) => { previousServed?.Invoke(a, s); if (a.gameObject == wolfCharacter.gameObject) ateAt = s; };
             float until = Time.realtimeSinceStartup + 60f;
             while (Time.realtimeSinceStartup < until && ateAt == null)
             {
                 for (int i = 0; i < near.Shape.Edges.Length; i++) near.Claim(i, holderAi, 5f);
                 yield return new WaitForSecondsRealtime(0.5f);
             }
-            FeedingAI.Served = midAte;
-            var wolfBrain = wolfAi.GetComponent<MonsterAI>();
-            _report.Add($"  wolf: hungry {wolfAi.GetComponent<Tameable>().IsHungry()}, to near {Utils.DistanceXZ(wolfAi.transform.position, near.transform.position):0.0} m, " +
-                        $"to far {Utils.DistanceXZ(wolfAi.transform.position, far.transform.position):0.0} m, alerted {wolfBrain.IsAlerted()}, " +
-                        $"target {wolfBrain.GetTargetCreature()?.name}, follow {wolfBrain.GetFollowTarget()?.name}, " +
-                        $"consume target {wolfBrain.m_consumeTarget?.name}, sleeping {wolfBrain.IsSleeping()}");
+            FeedingAI.Served = previousServed;
+            _report.Add($"  wolf: hungry {wolfCharacter.GetComponent<Tameable>().IsHungry()}, to near {Utils.DistanceXZ(wolfCharacter.transform.position, near.transform.position):0.0} m, " +
+                        $"to far {Utils.DistanceXZ(wolfCharacter.transform.position, far.transform.position):0.0} m, alerted {ai.IsAlerted()}, " +
+                        $"target {ai.GetTargetCreature()?.name}, follow {ai.GetFollowTarget()?.name}, " +
+                        $"consume target {ai.m_consumeTarget?.name}, sleeping {ai.IsSleeping()}");
             string where = ateAt == null ? "nowhere" : ateAt == far ? "far bowl" : ateAt == near ? "near bowl" : ateAt.name;
             Check("near bowl full of animals, wolf ate at", where, "far bowl");
 
@@ -743,17 +742,17 @@ namespace FeedingTroughs.Dev
             yield return new WaitForSecondsRealtime(1f);
             ZNetView nview = silo.GetComponent<ZNetView>();
 
-            // One slot left, and five more said on top of it: four of them have nowhere to go.
+            // One slot left, and five more sent on top of it: four of them have nowhere to go.
             nview.GetZDO().Set(FeedingStation.ZKey, "Barley:" + (silo.Capacity - 1));
             nview.InvokeRPC("FT_Add", "Barley:5");
             yield return new WaitForSecondsRealtime(2.5f);
 
-            Vector3 onTheGround = silo.transform.position;
+            Vector3 siloPos = silo.transform.position;
             var spilled = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-                .Where(d => d.m_itemData.m_dropPrefab != null && d.m_itemData.m_dropPrefab.name == "Barley" && Vector3.Distance(d.transform.position, onTheGround) < 4f).ToList();
+                .Where(d => d.m_itemData.m_dropPrefab != null && d.m_itemData.m_dropPrefab.name == "Barley" && Vector3.Distance(d.transform.position, siloPos) < 4f).ToList();
             int onGround = spilled.Sum(d => d.m_itemData.m_stack);
-            float nearest = spilled.Count == 0 ? 0f : spilled.Min(d => Utils.DistanceXZ(d.transform.position, onTheGround));
-            float topOfHeap = spilled.Count == 0 ? 0f : spilled.Max(d => d.transform.position.y - onTheGround.y);
+            float nearest = spilled.Count == 0 ? 0f : spilled.Min(d => Utils.DistanceXZ(d.transform.position, siloPos));
+            float topOfHeap = spilled.Count == 0 ? 0f : spilled.Max(d => d.transform.position.y - siloPos.y);
             Check("spill: larder / spilled / outside the bin / on the ground",
                   $"{silo.Larder.Total}/{silo.Capacity} / {onGround} / {nearest > 0.2592f} / {topOfHeap < 0.6f}",
                   $"{silo.Capacity}/{silo.Capacity} / 4 / True / True");
@@ -822,7 +821,7 @@ namespace FeedingTroughs.Dev
                         UnityEngine.Object.Destroy(model.gameObject);
                     }
                 }
-            _report.Add($"pieces registered: {registered}/{Herd.All.Length * 3}");
+            _report.Add($"pieces registered: {registered}/{Herd.All.Length * Pieces.Tiers.Length}");
             _report.Add("descr wolf L: " + Lang.L("$" + Herd.Get("wolf").Token(Tier.Large) + "_desc"));
 
             Vector3 basePos = FlatSpot(p.transform.position);
